@@ -78,6 +78,13 @@ namespace Norbenor.Transfer
         TRANSFERRING
     }
     /**
+     * Base of every transfer listener. FaspManager.addListener and Session.addListener take
+     * this type; the listeners they call are FileTransferListeners.
+     */
+    public interface TransferListener
+    {
+    }
+    /**
      * Listener for events arising in a fast file transfer session. If the session is
      * in asynch mode, the listener will receive events pertaining to
      * the individual files transferred during the session.
