@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Uploader.Model;
 
-namespace Uploader
+namespace Uploader.Controls
 {
     public class BaseControl : UserControl
     {

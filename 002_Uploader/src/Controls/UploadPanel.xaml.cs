@@ -8,7 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using System.IO;
 using System.Diagnostics;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace Uploader.Controls
 {
@@ -33,6 +33,7 @@ namespace Uploader.Controls
         {
             InitializeComponent();
             Loaded += UploadPanel_Loaded;
+            TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
 
             //setup timer to remove canceled FileProgress objects (every 3 sec)
             DispatcherTimer removeCompletedTimer = new DispatcherTimer();

@@ -1,4 +1,4 @@
-using FaspManager.Upload;
+using Norbenor.Transfer;
 using Amazon;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -47,11 +47,11 @@ namespace Uploader.Services
 
             PutObjectRequest por = new PutObjectRequest();
 
-            por.WithBucketName(BucketName);
+            por.BucketName = BucketName;
             por.StorageClass = S3StorageClass.Standard;
             por.ServerSideEncryptionMethod = ServerSideEncryptionMethod.None;
-            por.WithKey(folderKey);
-            por.WithContentBody(string.Empty);
+            por.Key = folderKey;
+            por.ContentBody = string.Empty;
 
             // Errors from S3 are not caught and reach the caller.
             c.PutObject(por);
