@@ -71,6 +71,7 @@ namespace Uploader.Services
                     user.ApiKey = apiKey;
                     user.UserID = userId;
                 }                
+                else return null;
             }
             catch (Exception ex)
             {
