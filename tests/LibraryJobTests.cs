@@ -191,6 +191,8 @@ namespace Tests
             Stand.Manager.addJobListener(id, removed);
             Stand.Manager.removeJobListener(id, removed);
             atStart.WaitEnd();
+            added.WaitEnd();
+            everySession.WaitEnd();
             Stand.Manager.removeListener(everySession);
 
             Assert.Contains(TransferEvent.SESSION_STOP, added.Kinds);

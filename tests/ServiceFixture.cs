@@ -21,11 +21,19 @@ namespace Tests
             foreach (var file in new[] { "users.xml", "update.xml" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Data, file));
             service = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service.exe"), "8088 \"" + Data + "\"") { UseShellExecute = false });
+            WaitForPort("localhost", 8088);
+        }
+
+        /// <summary>
+        /// Waits up to ten seconds for a server to take connections.
+        /// </summary>
+        public static void WaitForPort(string host, int port)
+        {
             for (int i = 0; ; i++)
             {
                 try
                 {
-                    using (new TcpClient("localhost", 8088)) return;
+                    using (new TcpClient(host, port)) return;
                 }
                 catch (SocketException)
                 {

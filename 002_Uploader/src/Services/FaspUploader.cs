@@ -18,6 +18,7 @@ namespace Uploader.Services
 
         protected override void Start()
         {
+            jobId = null;
             var source = new LocalFileLocation();
             source.addPath(file.FullName);
             var destination = new RemoteFileLocation(Services.Upload.NorbenorHostname, User.FaspUsername, User.FaspPassword);
@@ -33,8 +34,12 @@ namespace Uploader.Services
             FaspManager.getInstance().cancelTransfer(jobId);
         }
 
+        /// <summary>
+        /// Events of an earlier job, one that failed before a restart, are not this upload's.
+        /// </summary>
         public void fileSessionEvent(TransferEvent evnt, SessionStats sessionStats, FileStats fileStats)
         {
+            if (sessionStats.Id != jobId) return;
             switch (evnt)
             {
                 case TransferEvent.FILE_START:

@@ -34,7 +34,7 @@ namespace Uploader.Services
         protected readonly FileInfo file;
         protected readonly string name;
         private readonly WatchFolder watchFolder;
-        private long uploadedBytes;
+        private long uploadedBytes, totalBytes;
         private DateTime started;
         private Timer timer;
         private bool finished;
@@ -71,6 +71,8 @@ namespace Uploader.Services
             Error = false;
             finished = false;
             uploadedBytes = 0;
+            file.Refresh();
+            totalBytes = file.Exists ? file.Length : 0;
             started = DateTime.Now;
             timer = new Timer(x => Tick(), null, 1000, 1000);
             Start();
@@ -98,7 +100,7 @@ namespace Uploader.Services
 
         private double Percent
         {
-            get { return file.Length == 0 ? 100 : uploadedBytes * 100.0 / file.Length; }
+            get { return totalBytes == 0 ? 0 : uploadedBytes * 100.0 / totalBytes; }
         }
 
         protected void Progress(long bytes)
@@ -124,7 +126,7 @@ namespace Uploader.Services
         protected void Complete()
         {
             if (!Finish()) return;
-            uploadedBytes = file.Length;
+            uploadedBytes = totalBytes;
             if (OnStateChange != null) OnStateChange(this, new UploadEventArgs(100) { Completed = true });
         }
 
@@ -142,9 +144,9 @@ namespace Uploader.Services
             var args = new UploadEventArgs(Percent)
             {
                 UploadedMB = uploadedBytes / 1048576.0,
-                TotalMB = file.Length / 1048576.0,
+                TotalMB = totalBytes / 1048576.0,
                 Speed = speed,
-                SecondsLeft = speed > 0 ? TimeSpan.FromSeconds((file.Length - uploadedBytes) * 8 / 1000.0 / speed) : TimeSpan.Zero
+                SecondsLeft = speed > 0 ? TimeSpan.FromSeconds((totalBytes - uploadedBytes) * 8 / 1000.0 / speed) : TimeSpan.Zero
             };
             if (OnTimerTick != null) OnTimerTick(this, args);
         }
