@@ -602,17 +602,16 @@ namespace Norbenor.Transfer
                 _port = ((IPEndPoint)m_socListener.LocalEndPoint).Port;
 
                 // start() holds syncObject and waits on it, so this pulse is what lets start()
-                // return. The port file is written inside the lock, so it exists before
-                // getInstance returns.
+                // return. The port file and the management port are set inside the lock, so they
+                // are in place before getInstance returns.
                 lock (syncObject)
                 {
                     m_socListener.Listen(10);
                     if (publishManagementPort) writePortFile(_port);
+                    Environment.setManagementPort(_port);
                     Monitor.PulseAll(syncObject);
                     Logger.Log(TraceEventType.Information, "Listening on port: " + _port);
                 }
-
-                Environment.setManagementPort(_port);
 
                 //Start listening...
                 while (!isTerminate())
