@@ -22,7 +22,7 @@ namespace Norbenor.Transfer.Example
             int ascp = words.IndexOf("--ascp");
             if (ascp >= 0)
             {
-                Environment.setFaspScpPath(words[ascp + 1]);
+                Environment.setFaspScpPath(System.IO.Path.GetFullPath(words[ascp + 1]));
                 words.RemoveRange(ascp, 2);
             }
             if (words.Count < 3 || (words[0] != "upload" && words[0] != "download"))
