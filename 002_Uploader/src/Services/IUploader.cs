@@ -105,6 +105,7 @@ namespace Uploader.Services
 
         protected void Progress(long bytes)
         {
+            if (finished) return;
             uploadedBytes = bytes;
             if (OnStateChange != null) OnStateChange(this, new UploadEventArgs(Percent));
         }
