@@ -32,7 +32,7 @@ namespace AscpStandIn
         static string userStr = "", user = "", host = "", policy = "Fixed", manifestPath;
         static long targetKbps = 10000, minKbps;
         static int udpPort = 33001;
-        static bool percent, encryption = true, high, autoDetect, createDirs, preserveDates, preCalc, removeSource,
+        static bool encryption = true, high, autoDetect, createDirs, preserveDates, preCalc, removeSource,
             removeEmptyDirs, persistent, upload = true, debug;
         static readonly List<string> excludes = new List<string>();
         static readonly HashSet<string> overwrite = new HashSet<string>();
@@ -41,7 +41,7 @@ namespace AscpStandIn
         static Socket mgmt;
         static readonly object sendLock = new object();
         static readonly Queue<Job> queue = new Queue<Job>();
-        static volatile bool cancelled, stopAfterFile, linger;
+        static volatile bool cancelled, stopAfterFile, linger, ended;
         static string sessionId = Guid.NewGuid().ToString();
         static readonly Stopwatch elapsed = Stopwatch.StartNew();
         static readonly Stopwatch paceClock = new Stopwatch();
@@ -90,6 +90,7 @@ namespace AscpStandIn
             if (cancelled)
             {
                 Send("ERROR", "Code", CodeCancelled.ToString(), "Description", "Cancelled by user");
+                ended = true;
                 mgmt.Close();
                 return 1;
             }
@@ -104,6 +105,7 @@ namespace AscpStandIn
                 done.AddRange(new[] { "ManifestFile", file });
             }
             Send("DONE", done.ToArray());
+            ended = true;
             mgmt.Close();
             return 0;
         }
@@ -138,14 +140,13 @@ namespace AscpStandIn
 
         static long ParseRate(string value)
         {
-            percent = value.EndsWith("%");
             long rate = long.Parse(value.TrimEnd('%'));
-            return percent ? rate * LinkKbps / 100 : rate;
+            return value.EndsWith("%") ? rate * LinkKbps / 100 : rate;
         }
 
         static string RateKbps(long kbps)
         {
-            return percent ? (kbps * 100 / LinkKbps).ToString() : kbps.ToString();
+            return autoDetect ? (kbps * 100 / LinkKbps).ToString() : kbps.ToString();
         }
 
         static void ParseOptions(string options)
@@ -352,9 +353,9 @@ namespace AscpStandIn
                 }
             }
             catch (SocketException) { }
-            catch (ObjectDisposedException) { return; }
-            // The manager closed the connection: the session is over.
-            Environment.Exit(2);
+            catch (ObjectDisposedException) { }
+            // Unless this side ended the session, the manager closed the connection: it is over.
+            if (!ended) Environment.Exit(2);
         }
 
         static void Handle(string message)
