@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -22,9 +23,9 @@ namespace Tests
                 using (var client = new TcpClient("127.0.0.1", Norbenor.Transfer.Environment.getManagementPort()))
                 {
                     var stream = client.GetStream();
-                    foreach (var part in new[] { "FASPMGR 2\nType: INIT\nUser", "Str: split\nUser: spl", "it\n\nFASPMGR 2\nType: ERROR\nCo", "de: 7\nDescription: broken\n\n" })
+                    foreach (var part in new[] { "FASPMGR 2\nType: INIT\nUser", "Str: split\nUser: é", "lève\n\nFASPMGR 2\nType: ERROR\nCo", "de: 7\nDescription: broken\n\n" })
                     {
-                        var bytes = Encoding.ASCII.GetBytes(part);
+                        var bytes = Encoding.UTF8.GetBytes(part);
                         stream.Write(bytes, 0, bytes.Length);
                         Thread.Sleep(200);
                     }
@@ -37,9 +38,29 @@ namespace Tests
             }
 
             Assert.Equal(new[] { TransferEvent.CONNECTING, TransferEvent.SESSION_ERROR }, everySession.Kinds.ToArray());
-            Assert.Equal("split", everySession.Events[0].Item2.User);
+            Assert.Equal("élève", everySession.Events[0].Item2.User);
             Assert.Equal(7, everySession.Last.ErrorCode);
             Assert.Equal("broken", everySession.Last.ErrorDescription);
+        }
+
+        [Fact]
+        public void AManagementPortInUseFailsTheStart()
+        {
+            Assert.True(Stand.Manager.isRunning());
+            FaspManager.destroy();
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                Norbenor.Transfer.Environment.setManagementPort(((IPEndPoint)taken.LocalEndpoint).Port);
+                Assert.Contains("Unable to start fasp manager", Assert.Throws<FaspManagerException>(() => FaspManager.getInstance()).Message);
+            }
+            finally
+            {
+                taken.Stop();
+                Norbenor.Transfer.Environment.setManagementPort(0);
+            }
+            Assert.True(Stand.Manager.isRunning());
         }
 
         [Fact]

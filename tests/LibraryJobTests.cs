@@ -33,13 +33,13 @@ namespace Tests
         public void UploadLandsWithEventsAndCredentials()
         {
             var src = Stand.NewFolder();
-            var file = Stand.MakeFile(src, "a b.bin", 300000);
+            var file = Stand.MakeFile(src, "a \"b\".bin", 300000);
             var remote = RemoteFolder();
             var xp = new XferParams { targetRateKbps = 100000, cookie = "cookie-1", token = "token-1" };
 
             var r = Stand.Run(Stand.Upload(xp, remote, file));
 
-            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(Stand.Remote, remote, "a b.bin")));
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Path.Combine(Stand.Remote, remote, "a \"b\".bin")));
             var kinds = r.Kinds;
             Assert.Equal(new[] { TransferEvent.CONNECTING, TransferEvent.SESSION_START, TransferEvent.FILE_START }, kinds.Take(3).ToArray());
             Assert.Equal(new[] { TransferEvent.FILE_STOP, TransferEvent.SESSION_STOP }, kinds.Skip(kinds.Count - 2).ToArray());
@@ -266,14 +266,14 @@ namespace Tests
         public void PersistentSessionTakesSourcesUntilLocked()
         {
             var src = Stand.NewFolder();
-            var whole = Stand.MakeFile(src, "p1.bin", 2000);
+            var whole = Stand.MakeFile(src, "p1-é.bin", 2000);
             var ranged = Stand.MakeFile(src, "p2.bin", 2000);
             var remote = RemoteFolder();
             var r = new Recorder();
             var id = Stand.Manager.startTransfer(Stand.Upload(new XferParams { persist = true }, null), r);
             r.WaitFor(TransferEvent.SESSION_START);
 
-            Stand.Manager.addSource(id, whole, remote + "/p1.bin");
+            Stand.Manager.addSource(id, whole, remote + "/p1-é.bin");
             Stand.Manager.addSource(id, ranged, remote + "/p2.bin", 500, 1500);
             Stand.Manager.lockPersistentSession(id);
             var refused = Assert.Throws<FaspManagerException>(() => Stand.Manager.addSource(id, whole, remote + "/p3.bin"));
@@ -281,7 +281,7 @@ namespace Tests
             r.WaitEnd();
 
             Assert.Equal(TransferEvent.SESSION_STOP, r.Kinds.Last());
-            Assert.Equal(File.ReadAllBytes(whole), File.ReadAllBytes(Path.Combine(Stand.Remote, remote, "p1.bin")));
+            Assert.Equal(File.ReadAllBytes(whole), File.ReadAllBytes(Path.Combine(Stand.Remote, remote, "p1-é.bin")));
             var part = File.ReadAllBytes(Path.Combine(Stand.Remote, remote, "p2.bin"));
             Assert.Equal(1500, part.Length);
             Assert.Equal(File.ReadAllBytes(ranged).Skip(500).Take(1000), part.Skip(500));

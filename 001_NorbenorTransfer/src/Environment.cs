@@ -101,7 +101,8 @@ namespace Norbenor.Transfer
 
             //Try parent directory
             DirectoryInfo parentDir = Directory.GetParent(sDir);
-            // The parent is null when sDir is a drive root, so ToString here would throw.
+            // A drive root has no parent, and then there is nothing more to search.
+            if (parentDir == null) return null;
             fullpath = Path.Combine(parentDir.ToString(), ascpName);
             if (File.Exists(fullpath))
             {

@@ -112,13 +112,13 @@ namespace Norbenor.Transfer
             if (localLogDir.Length > 0)
             {
                 tempCmd[count++] = "-L";
-                tempCmd[count++] = localLogDir;
+                tempCmd[count++] = FileLocation.quote(localLogDir);
             }
 
             if (remoteLogDir.Length > 0)
             {
                 tempCmd[count++] = "-R";
-                tempCmd[count++] = remoteLogDir;
+                tempCmd[count++] = FileLocation.quote(remoteLogDir);
             }
             if (excludePatterns.Count > 0)
             {
@@ -173,7 +173,7 @@ namespace Norbenor.Transfer
             // survive.
             if (fileManifestFormat != FileManifestFormat.NONE && fileManifestPath.Length > 0)
             {
-                options.Add("FileManifestPath=\"" + fileManifestPath+"\"");
+                options.Add("FileManifestPath=" + FileLocation.quote(fileManifestPath));
             }
 
             if (deleteSource == DeleteSource.FILES_AND_DIRECTORIES || deleteSource == DeleteSource.FILES_ONLY)
@@ -279,7 +279,7 @@ namespace Norbenor.Transfer
         public override void addPath(String filePath)
         {
             // The path is quoted inside the user@host:"path" form so that spaces survive.
-            filePaths.Add(user + "@" + host + ":\"" + filePath + "\"");
+            filePaths.Add(user + "@" + host + ":" + quote(filePath));
         }
 
         internal override void validate()
@@ -353,7 +353,7 @@ namespace Norbenor.Transfer
             if (remote.getIdentity() != null)
             {
                 fullCmd[count++] = "-i";
-                fullCmd[count++] = "\"" + remote.getIdentity() + "\"";
+                fullCmd[count++] = FileLocation.quote(remote.getIdentity());
             }
 
             fullCmd[count++] = getOptString();
@@ -552,6 +552,7 @@ namespace Norbenor.Transfer
         private AsyncCallback FmWorkerCallBack;
         private Socket m_socListener;
         private static Object syncObject = new Object();
+        private static Object instanceLock = new Object();
 
         private Thread listenThread = null;
         private Boolean debugEnabled = false;
@@ -570,6 +571,7 @@ namespace Norbenor.Transfer
         private static ManualResetEvent ListenSync = new ManualResetEvent(false);
         private int _port = 0;
         private Boolean publishManagementPort = false;
+        private FaspManagerException listenError = null;
 
         private class FaspManagerListener : FileTransferListener, TransferListener
         {
@@ -627,7 +629,13 @@ namespace Norbenor.Transfer
             }
             catch (Exception e)
             {
-                throw new FaspManagerException("Unable to start fasp manager: " + e.Message, e);
+                // start() waits on syncObject, so the failure is handed to it there and thrown
+                // from getInstance instead of on this thread.
+                lock (syncObject)
+                {
+                    listenError = new FaspManagerException("Unable to start fasp manager: " + e.Message, e);
+                    Monitor.PulseAll(syncObject);
+                }
             }
         }
 
@@ -688,6 +696,9 @@ namespace Norbenor.Transfer
             catch (SocketException e)
             {
                 Logger.Log(TraceEventType.Error, "OnClientConnect: Listener socket exception. Code - " + e.ErrorCode);
+                // No connection came of it, so the listen loop posts the next accept.
+                ListenSync.Set();
+                return;
             }
 
             try
@@ -742,11 +753,12 @@ namespace Norbenor.Transfer
 
                 if (iRx != 0)
                 {
-                    // UTF-8 never decodes to more chars than bytes, so iRx chars are enough.
+                    // UTF-8 never decodes to more chars than bytes, so iRx chars are enough; only
+                    // the charLen decoded ones are taken.
                     char[] decodedChars = new char[iRx];
                     Decoder d = Encoding.UTF8.GetDecoder();
                     int charLen = d.GetChars(theSockState.dataBuffer, 0, iRx, decodedChars, 0);
-                    String dataString = new String(decodedChars);
+                    String dataString = new String(decodedChars, 0, charLen);
 
                     // Bytes from the tool arrive in arbitrary chunks. Until a socket is bound to a
                     // session, its text is held in pendingFirstMessageReadsHash and prepended to
@@ -872,24 +884,27 @@ namespace Norbenor.Transfer
 
         public static FaspManager getInstance()
         {
-            if (_fm == null)
+            lock (instanceLock)
             {
-                // _fm is set before start() because start() launches _fm.startListen. On failure
-                // it is reset to null so a later call retries.
-                FaspManager fminstance = new FaspManager();
-                _fm = fminstance;
-                try
+                if (_fm == null)
                 {
-                    fminstance.start();
+                    // _fm is set before start() because start() launches _fm.startListen. On failure
+                    // it is reset to null so a later call retries.
+                    FaspManager fminstance = new FaspManager();
+                    _fm = fminstance;
+                    try
+                    {
+                        fminstance.start();
+                    }
+                    catch (Exception e)
+                    {
+                        _fm = null;
+                        throw new FaspManagerException("Failed to initialize Fasp Manager: " + e.Message);
+                    }
                 }
-                catch (Exception e)
-                {
-                    _fm = null;
-                    throw new FaspManagerException("Failed to initialize Fasp Manager: " + e.Message);
-                }
-            }
 
-            return _fm;
+                return _fm;
+            }
         }
 
         public Boolean isRunning()
@@ -911,6 +926,7 @@ namespace Norbenor.Transfer
                 listenThread = new Thread(new ThreadStart(_fm.startListen));
                 listenThread.Start();
                 Monitor.Wait(syncObject);
+                if (listenError != null) throw listenError;
             }
         }
 

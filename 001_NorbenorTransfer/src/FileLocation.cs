@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Text.RegularExpressions;
 
 namespace Norbenor.Transfer
 {
@@ -25,6 +26,16 @@ namespace Norbenor.Transfer
 		/// 
 		/// </param>
 		public abstract void  addPath(System.String path);
+		
+		/// <summary> Wraps a path in double quotes as one argument of the ascp command line.
+		/// Quotes inside it are escaped, and backslashes before a quote or at the end are doubled
+		/// so that they stay plain backslashes.
+		/// </summary>
+		internal static System.String quote(System.String path)
+		{
+			System.String escaped = Regex.Replace(path, @"(\\*)""", @"$1$1\""");
+			return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
+		}
 		
 		
 		/// <summary> Returns a File list of all the paths in the file location.

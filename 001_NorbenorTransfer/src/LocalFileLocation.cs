@@ -15,9 +15,8 @@ namespace Norbenor.Transfer
 		override public void  addPath(System.String filePath)
 		{
 			// The path is wrapped in double quotes so that a path containing spaces stays one
-			// argument on the ascp command line. Paths that already contain quotes are not
-			// escapes.
-			filePaths.Add("\"" + filePath + "\"");
+			// argument on the ascp command line.
+			filePaths.Add(quote(filePath));
 		}
 		
 		/// <summary>

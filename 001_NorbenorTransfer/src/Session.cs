@@ -11,7 +11,7 @@ namespace Norbenor.Transfer
     /// <summary> Base class for transfer sessions. It intitates the transfers and keeps track of transfer statistics.</summary>
     abstract class Session
     {
-        private int _startTime;
+        private long _startTime;
         /// <summary>Use <code>addListener()</code> and <code>removeListener()</code> to change the registered listeners.</summary>
         protected internal ArrayList _listenersList = new ArrayList();
 
@@ -114,9 +114,8 @@ namespace Norbenor.Transfer
             _order = order;
             this.id = jobId;
 			this.debugEnabled = debug;
-			// Holds only the millisecond part (0 to 999) of the current time. It is not a full
-			// timestamp.
-			this._startTime = (int) (DateTime.Now.Millisecond);
+			// The current time in milliseconds.
+			this._startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         /// <summary>FaspManager constructor to be used only by FaspManager itself</summary>
@@ -125,7 +124,7 @@ namespace Norbenor.Transfer
         /// </returns>
         protected Session(bool debug)
         {
-            this._startTime = (int) (DateTime.Now.Millisecond);
+            this._startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             this.debugEnabled = debug;
         }
 
@@ -367,9 +366,9 @@ namespace Norbenor.Transfer
         /// </param>
         protected virtual bool sendMgmtMessage(string msg)
         {
-            // Messages are encoded as ASCII, so non-ASCII characters in paths are not sent as they
+            // Messages are encoded as UTF-8, as they are read, so non-ASCII paths are sent as they
             // are.
-            byte[] encodedMessage = new ASCIIEncoding().GetBytes(msg);
+            byte[] encodedMessage = new UTF8Encoding().GetBytes(msg);
             // Send failures are logged and reported as false rather than thrown. The callers in
             // this class ignore the result.
             try
@@ -439,7 +438,7 @@ namespace Norbenor.Transfer
         /// <summary>
         /// Get the start time of the transfer in milliseconds
         /// </summary>
-        public int getStartTime()
+        public long getStartTime()
         {
             return this._startTime;
         }
@@ -467,8 +466,7 @@ namespace Norbenor.Transfer
         /// <returns></returns>
         public long getTotalElapsedMs()
         {
-            // Returns microseconds, despite the Ms in the name.
-            return Convert.ToInt64(this.ElapsedUsec);
+            return Convert.ToInt64(this.ElapsedUsec / 1000);
         }
 
         /// <summary>
@@ -727,6 +725,7 @@ namespace Norbenor.Transfer
                 // The process handle is not kept. Progress and exit are followed only through the
                 // management socket.
                 process = Process.Start(startInfo);
+                process.Dispose();
 
             }
             catch (Exception e)
