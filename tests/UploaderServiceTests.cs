@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using WebException = System.Net.WebException;
+using HttpListener = System.Net.HttpListener;
 using System.Threading;
 using Uploader;
 using Uploader.Model;
@@ -21,7 +22,7 @@ namespace Tests
             this.service = service;
         }
 
-        static T Wait<T>(Action<Action<T>> call) where T : class
+        internal static T Wait<T>(Action<Action<T>> call) where T : class
         {
             T result = null;
             var done = new ManualResetEvent(false);
@@ -30,7 +31,7 @@ namespace Tests
             return result;
         }
 
-        static readonly EncodingUser Active = new EncodingUser { UserID = "42", ApiKey = "key-42", PlanName = "Pro" };
+        internal static readonly EncodingUser Active = new EncodingUser { UserID = "42", ApiKey = "key-42", PlanName = "Pro" };
 
         [Fact]
         public void LogInTakesActiveAndSubUsersOnly()
@@ -144,6 +145,41 @@ namespace Tests
             Assert.Null(Authorization.LogIn("42", "key-42"));
             Assert.Empty(Encoding.GetWatchFolders(new EncodingUser { UserID = "42", ApiKey = "key-42" }));
             Assert.Throws<WebException>(() => Update.GetUpdatesAndNorbenorHostNameInfo(url => { }));
+        }
+    }
+
+    // A service whose reply is not XML: the lookups made in the background still call back.
+    public class UploaderServiceBadReplyTests
+    {
+        [Fact]
+        public void AsyncLookupsCallBack()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://localhost:8088/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        var bytes = System.Text.Encoding.UTF8.GetBytes("not xml");
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Assert.Null(UploaderServiceTests.Wait<EncodingUser>(callback => Authorization.GetUserInfoAsync("42", "key-42", callback)));
+                Assert.Empty(UploaderServiceTests.Wait<IList<WatchFolder>>(callback => Encoding.GetWatchFoldersAsync(UploaderServiceTests.Active, callback)));
+            }
+            finally
+            {
+                listener.Close();
+            }
         }
     }
 }

@@ -20,6 +20,7 @@ namespace Uploader.Controls
 
 		public IUploader CurrentUploader { get; set; }
 		bool usingWatchFolder;
+		Timer closeTimer;
 
 		public event EventHandler<Uploader.Services.UploadEventArgs> UploadProgressChanged;
 		public event EventHandler<Uploader.Services.UploadEventArgs> UploaderTimerTick;
@@ -67,22 +68,21 @@ namespace Uploader.Controls
 			try
 			{
 				// The uploader is created and started inside this block, and its events are wired
-				// before Upload() so that no early state change or error is missed.
-				using (CurrentUploader = GetUploader())
-				{
-					// A watch folder counts only when it has a positive ID.
-					usingWatchFolder = (ParentWindow.WatchFolder != null && ParentWindow.WatchFolder.ID > 0);
-					CurrentUploader.User = ParentWindow.CurrentUser;
+				// before Upload() so that no early state change or error is missed. It is kept
+				// until the item closes, for cancel and restart.
+				CurrentUploader = GetUploader();
+				// A watch folder counts only when it has a positive ID.
+				usingWatchFolder = (ParentWindow.WatchFolder != null && ParentWindow.WatchFolder.ID > 0);
+				CurrentUploader.User = ParentWindow.CurrentUser;
 
-					CurrentUploader.OnStateChange += new EventHandler<Uploader.Services.UploadEventArgs>(uploader_OnStateChange);
-					CurrentUploader.OnTimerTick += new EventHandler<Uploader.Services.UploadEventArgs>(uploader_OnTimerTick);
-					CurrentUploader.OnError += new EventHandler<Uploader.Services.UploadEventArgs>(CurrentUploader_OnError);
-					CurrentUploader.Upload();
+				CurrentUploader.OnStateChange += new EventHandler<Uploader.Services.UploadEventArgs>(uploader_OnStateChange);
+				CurrentUploader.OnTimerTick += new EventHandler<Uploader.Services.UploadEventArgs>(uploader_OnTimerTick);
+				CurrentUploader.OnError += new EventHandler<Uploader.Services.UploadEventArgs>(CurrentUploader_OnError);
+				CurrentUploader.Upload();
 
-					this.spInProgress.Visibility = System.Windows.Visibility.Visible;
+				this.spInProgress.Visibility = System.Windows.Visibility.Visible;
 
-					base.OnInitialized(e);
-				}
+				base.OnInitialized(e);
 			}
 			catch (Exception ex)
 			{
@@ -127,8 +127,9 @@ namespace Uploader.Controls
 			IsCanceled = true;
 			// This one-shot timer (period -1) closes the item after 2 seconds so the cancel panel
 			// stays visible briefly. The callback runs on a pool thread, and Close() uses
-			// Dispatcher.Invoke to raise Closing on the UI thread.
-			new Timer((x) => { this.Close(); }, null, 2000, -1);
+			// Dispatcher.Invoke to raise Closing on the UI thread. The field keeps the timer from
+			// being collected before it fires.
+			closeTimer = new Timer((x) => { this.Close(); }, null, 2000, -1);
 		}
 
 		void uploader_OnTimerTick(object sender, Uploader.Services.UploadEventArgs e)
@@ -173,10 +174,10 @@ namespace Uploader.Controls
 			tbMediaId.Text = mediaId;
 			this.DisplayCompletePanel();
 
+			this.IsCompleted = true;
 			if (this.Completed != null)
 			{
 				this.Dispatcher.Invoke(Completed, this, null);
-				this.IsCompleted = true;
 			}
 		}
 
@@ -213,6 +214,7 @@ namespace Uploader.Controls
 		/// </summary>
 		void Close()
 		{
+			if (CurrentUploader != null) CurrentUploader.Dispose();
 			if (Closing != null)
 			{
 				this.Dispatcher.Invoke(Closing, this, null);

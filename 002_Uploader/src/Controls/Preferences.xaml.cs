@@ -47,7 +47,7 @@ namespace Uploader.Controls
             // The list is still empty here and the ID is 0, so the checkbox starts disabled and
             // unchecked until the folders arrive.
             chkWatchfolder.IsEnabled = WatchFolders.Count > 1;
-            chkWatchfolder.IsChecked = chkAllowNorbenor.IsEnabled && SelectedWatchFolderID > 0;
+            chkWatchfolder.IsChecked = chkWatchfolder.IsEnabled && SelectedWatchFolderID > 0;
         }
 
         private void UpdateFolders(IList<WatchFolder> folders)
@@ -68,7 +68,7 @@ namespace Uploader.Controls
             SelectedWatchFolderID = Settings.Default.SelectedWatchFolderID;
 
             chkWatchfolder.IsEnabled = WatchFolders.Count > 1;
-            chkWatchfolder.IsChecked = chkAllowNorbenor.IsEnabled && SelectedWatchFolderID > 0;
+            chkWatchfolder.IsChecked = chkWatchfolder.IsEnabled && SelectedWatchFolderID > 0;
 
             ddlFolders.ItemsSource = WatchFolders;
         }

@@ -249,9 +249,9 @@ namespace Uploader.Controls
                 }
                 catch (Exception ex)
                 {
-                    // Only an NorbenorException, thrown directly or as the inner exception, is
-                    // shown. Any exception ends the loop, and later files in the drop are not
-                    // added.
+                    // An NorbenorException, thrown directly or as the inner exception, is shown with
+                    // its own message, any other with the exception's. The file is not in progress,
+                    // and the rest of the drop goes on.
                     var norbenorEx = ex as NorbenorException;
                     if (norbenorEx == null && ex.InnerException != null) norbenorEx = ex.InnerException as NorbenorException;
             
@@ -259,7 +259,9 @@ namespace Uploader.Controls
                     {
                       ShowError(norbenorEx.Message);
                     }
-                    break;
+                    else ShowError(ex.Message);
+                    filesInProgress--;
+                    continue;
                 }
             }
 

@@ -44,7 +44,7 @@ namespace Uploader.Services
             try
             {
                 webClient.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
-                var newResult = webClient.UploadString(Configuration.EncodingUrl, "POST", string.Format("xml={0}", result));
+                var newResult = webClient.UploadString(Configuration.EncodingUrl, "POST", string.Format("xml={0}", Uri.EscapeDataString(result)));
                 Logger.Log(newResult.ToString(), null);
 
                 var userXmlResult = XDocument.Parse(newResult);
@@ -83,8 +83,8 @@ namespace Uploader.Services
         }
 
         /// <summary>
-        /// The callback gets null only on a transport error. It is never called for a non-success
-        /// status, an inactive user, or a parse failure inside the handler.
+        /// The callback gets null on a transport error or a reply it cannot read. It is never
+        /// called for a non-success status or an inactive user.
         /// </summary>
         public static void GetUserInfoAsync(string userId, string apiKey, Action<EncodingUser> callback)
         {
@@ -115,33 +115,40 @@ namespace Uploader.Services
                         return;
                     }
 
-                    var newResult = e.Result;
-                    Logger.Log(newResult.ToString(), null, false);
-
-                    var userXmlResult = XDocument.Parse(newResult);
-                    if (userXmlResult.Root.Element("status").Value.ToLower() == "success")
+                    try
                     {
-                        var plan = userXmlResult.Root.Element("result");
-                        if (plan.Element("Status").Value != UserStatus.Active.ToString() &&
-                            plan.Element("Status").Value != UserStatus.Sub.ToString())
+                        var newResult = e.Result;
+                        Logger.Log(newResult.ToString(), null, false);
+
+                        var userXmlResult = XDocument.Parse(newResult);
+                        if (userXmlResult.Root.Element("status").Value.ToLower() == "success")
                         {
-                            return;
+                            var plan = userXmlResult.Root.Element("result");
+                            if (plan.Element("Status").Value != UserStatus.Active.ToString() &&
+                                plan.Element("Status").Value != UserStatus.Sub.ToString())
+                            {
+                                return;
+                            }
+
+                            user.PlanName = plan.Element("PlanName").Value;
+                            user.PlanLimit = int.Parse(plan.Element("PlanLimit").Value);
+                            double planUsage;
+                            double.TryParse(plan.Element("PlanUsage").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out planUsage);
+                            user.PlanUsage = planUsage;
+                            user.ApiKey = apiKey;
+                            user.UserID = userId;
+
+                            callback(user);
                         }
-
-                        user.PlanName = plan.Element("PlanName").Value;
-                        user.PlanLimit = int.Parse(plan.Element("PlanLimit").Value);
-                        double planUsage;
-                        double.TryParse(plan.Element("PlanUsage").Value, NumberStyles.Float, CultureInfo.InvariantCulture, out planUsage);
-                        user.PlanUsage = planUsage;
-                        user.ApiKey = apiKey;
-                        user.UserID = userId;
-
-                        callback(user);
+                    }
+                    catch
+                    {
+                        callback(null);
                     }
                 };
                 // When started on the UI thread, WebClient raises the completion there, which lets
                 // callers update controls from the callback.
-                webClient.UploadStringAsync(new Uri(Configuration.EncodingUrl), "POST", string.Format("xml={0}", result));
+                webClient.UploadStringAsync(new Uri(Configuration.EncodingUrl), "POST", string.Format("xml={0}", Uri.EscapeDataString(result)));
             }
             catch { };
         }
@@ -164,7 +171,7 @@ namespace Uploader.Services
                 }
                 catch
                 {
-
+                    stream.Close();
                 }                
             }            
             return null;                   

@@ -146,31 +146,36 @@ namespace Uploader.Services
                         return;
                     }
 
-                    // Exceptions thrown here are outside the surrounding try; a bad reply means
-                    // the callback is never called.
-                    var result = XDocument.Parse(args.Result);
-                    var xmlSerializer = new XmlSerializer(typeof(WatchFolder));
-
-                    var foldersNode = result.Root.Element("folders");
-
-                    if (foldersNode != null)
+                    // As in GetWatchFolders, a bad reply keeps the folders already read.
+                    try
                     {
-                        foreach (var folder in foldersNode.Elements())
+                        var result = XDocument.Parse(args.Result);
+                        var xmlSerializer = new XmlSerializer(typeof(WatchFolder));
+
+                        var foldersNode = result.Root.Element("folders");
+
+                        if (foldersNode != null)
                         {
-                            var watchFolder = new WatchFolder()
+                            foreach (var folder in foldersNode.Elements())
                             {
-                                ID = int.Parse(folder.Element("id").Value),
-                                Url = folder.Element("url").Value,
-                                Title = folder.Element("title").Value
-                            };
+                                var watchFolder = new WatchFolder()
+                                {
+                                    ID = int.Parse(folder.Element("id").Value),
+                                    Url = folder.Element("url").Value,
+                                    Title = folder.Element("title").Value
+                                };
 
-                            if (string.IsNullOrEmpty(watchFolder.Title))
-                            {
-                                watchFolder.Title = watchFolder.Url;
+                                if (string.IsNullOrEmpty(watchFolder.Title))
+                                {
+                                    watchFolder.Title = watchFolder.Url;
+                                }
+
+                                folders.Add(watchFolder);
                             }
-
-                            folders.Add(watchFolder);
                         }
+                    }
+                    catch
+                    {
                     }
 
                     callback(folders);

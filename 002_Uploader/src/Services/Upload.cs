@@ -41,20 +41,21 @@ namespace Uploader.Services
         /// </summary>
         public static void CreateFolder(string folderName)
         {
-            AmazonS3Client c = new AmazonS3Client(AWSKey, AWSSecret);
+            using (AmazonS3Client c = new AmazonS3Client(AWSKey, AWSSecret))
+            {
+                string folderKey = folderName + "/";
 
-            string folderKey = folderName + "/";
+                PutObjectRequest por = new PutObjectRequest();
 
-            PutObjectRequest por = new PutObjectRequest();
+                por.BucketName = BucketName;
+                por.StorageClass = S3StorageClass.Standard;
+                por.ServerSideEncryptionMethod = ServerSideEncryptionMethod.None;
+                por.Key = folderKey;
+                por.ContentBody = string.Empty;
 
-            por.BucketName = BucketName;
-            por.StorageClass = S3StorageClass.Standard;
-            por.ServerSideEncryptionMethod = ServerSideEncryptionMethod.None;
-            por.Key = folderKey;
-            por.ContentBody = string.Empty;
-
-            // Errors from S3 are not caught and reach the caller.
-            c.PutObject(por);
+                // Errors from S3 are not caught and reach the caller.
+                c.PutObject(por);
+            }
         }
     }
 }
