@@ -12,8 +12,7 @@ namespace Norbenor.Transfer
     static class EnumConstantValues
     {
         /// <summary>
-        /// These tables are declared but never filled in the code shown, so reading them before
-        /// assignment yields null.
+        /// These tables are never filled, so reading them yields null.
         /// </summary>
         public static Dictionary<String, int> policyValues;
         public static Dictionary<String, int> fileManifestValues;

@@ -467,8 +467,7 @@ namespace Norbenor.Transfer
         /// </summary>
         internal FileStats Clone()
         {
-            FileStats clonedFileStats = MemberwiseClone() as FileStats;
-            return clonedFileStats;
+            return (FileStats)MemberwiseClone();
         }
     }
 
@@ -858,8 +857,7 @@ namespace Norbenor.Transfer
 
         private Boolean isFirstMessageObtained(String dataString)
         {
-            if (dataString.Contains("\n\n")) return true;
-            else return false;
+            return dataString.Contains("\n\n");
         }        
 
         private String getUserStr(String dataString)
@@ -909,7 +907,7 @@ namespace Norbenor.Transfer
 
         public Boolean isRunning()
         {
-            return (listenThread == null) ? false : true;
+            return listenThread != null;
         }
 
         private void start()

@@ -86,7 +86,7 @@ namespace Norbenor.Transfer
         /// <summary> TCP socket on which FaspManager writes management messages over</summary>
         private Socket writeSocket = null;
         /// <summary>
-        /// Not read in the code shown here.
+        /// Not read.
         /// </summary>
         protected bool firstTime = true;
         protected bool debugEnabled = false;
@@ -373,7 +373,7 @@ namespace Norbenor.Transfer
             // this class ignore the result.
             try
             {
-                int writeCount = writeSocket.Send(encodedMessage);
+                writeSocket.Send(encodedMessage);
             }
             catch (SocketException e)
             {
@@ -832,8 +832,7 @@ namespace Norbenor.Transfer
 
             bool error = false;
 
-            String messageTemp = message;
-            String[] lines = messageTemp.Split(new char[]  {'\n'}, StringSplitOptions.RemoveEmptyEntries);
+            String[] lines = message.Split(new char[]  {'\n'}, StringSplitOptions.RemoveEmptyEntries);
             // Every message starts a fresh FileStats. File-level keys collect here and are merged
             // into _fileStatsList only after the whole message parsed without error.
             tempActiveFileStats = new FileStats();

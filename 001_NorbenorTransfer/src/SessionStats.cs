@@ -44,9 +44,7 @@ namespace Norbenor.Transfer
 		/// </summary>
 		public SessionStats Clone()
         {
-            // MemberwiseClone returns the same runtime type, so this as-cast never yields null.
-            SessionStats cloned = this.MemberwiseClone() as SessionStats;
-            return cloned;
+            return (SessionStats)MemberwiseClone();
         }
     }
 }
