@@ -107,7 +107,7 @@ namespace Uploader.Controls
 
         private void OnBalloonClosing(object sender, RoutedEventArgs e)
         {
-            // cancel balloon closing - we'll do it później
+            // cancel balloon closing - we'll do it later
             e.Handled = true;
             // Once set, grid_MouseEnter stops resetting the close timer, so the fade-out can
             // finish.
@@ -120,7 +120,6 @@ namespace Uploader.Controls
         private void imgClose_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // ... and close
-            var parent = TaskbarIcon.GetParentTaskbarIcon(this);
             ParentPopup.IsOpen = false;
         }
 
@@ -231,10 +230,6 @@ namespace Uploader.Controls
                 if (!CheckName(fileInfo))
                     continue;
 
-                //get file name
-                var fileNameText = new TextBlock();
-                fileNameText.Text = fileInfo.Name;
-
                 try
                 {
                     var fileProgress = new FileProgress(fileInfo);
@@ -249,7 +244,7 @@ namespace Uploader.Controls
                 }
                 catch (Exception ex)
                 {
-                    // An NorbenorException, thrown directly or as the inner exception, is shown with
+                    // A NorbenorException, thrown directly or as the inner exception, is shown with
                     // its own message, any other with the exception's. The file is not in progress,
                     // and the rest of the drop goes on.
                     var norbenorEx = ex as NorbenorException;

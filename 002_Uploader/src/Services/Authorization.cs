@@ -45,7 +45,7 @@ namespace Uploader.Services
             {
                 webClient.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
                 var newResult = webClient.UploadString(Configuration.EncodingUrl, "POST", string.Format("xml={0}", Uri.EscapeDataString(result)));
-                Logger.Log(newResult.ToString(), null);
+                Logger.Log(newResult, null);
 
                 var userXmlResult = XDocument.Parse(newResult);
                 if (userXmlResult.Root.Element("status").Value.ToLower() == "success")
@@ -118,7 +118,7 @@ namespace Uploader.Services
                     try
                     {
                         var newResult = e.Result;
-                        Logger.Log(newResult.ToString(), null, false);
+                        Logger.Log(newResult, null, false);
 
                         var userXmlResult = XDocument.Parse(newResult);
                         if (userXmlResult.Root.Element("status").Value.ToLower() == "success")

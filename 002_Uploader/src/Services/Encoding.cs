@@ -82,7 +82,6 @@ namespace Uploader.Services
                 client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
                 string resultXml = client.UploadString(Configuration.EncodingUrl, "POST", string.Format("xml={0}", Uri.EscapeDataString(xml)));
                 var result = XDocument.Parse(resultXml);
-                var xmlSerializer = new XmlSerializer(typeof(WatchFolder));
 
                 var foldersNode = result.Root.Element("folders");
 
@@ -150,7 +149,6 @@ namespace Uploader.Services
                     try
                     {
                         var result = XDocument.Parse(args.Result);
-                        var xmlSerializer = new XmlSerializer(typeof(WatchFolder));
 
                         var foldersNode = result.Root.Element("folders");
 
@@ -194,9 +192,7 @@ namespace Uploader.Services
         /// </summary>
         private static string GetFaspSource(string sourceFile, EncodingUser user)
         {
-            string result = string.Format("{0}/user{1}/{2}", Upload.EncodingHostName, user.UserID, Uri.EscapeDataString(sourceFile));
-
-            return result;
+            return string.Format("{0}/user{1}/{2}", Upload.EncodingHostName, user.UserID, Uri.EscapeDataString(sourceFile));
         }
 
 
