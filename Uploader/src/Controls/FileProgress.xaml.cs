@@ -125,11 +125,11 @@ namespace Uploader.Controls
 			CurrentUploader.CancelUpload();
 			DisplayCancelPanel();
 			IsCanceled = true;
-			// This one-shot timer (period -1) closes the item after 2 seconds so the cancel panel
+			// This one-shot timer closes the item after 2 seconds so the cancel panel
 			// stays visible briefly. The callback runs on a pool thread, and Close() uses
 			// Dispatcher.Invoke to raise Closing on the UI thread. The field keeps the timer from
 			// being collected before it fires.
-			closeTimer = new Timer((x) => { this.Close(); }, null, 2000, -1);
+			closeTimer = new Timer((x) => { this.Close(); }, null, 2000, Timeout.Infinite);
 		}
 
 		void uploader_OnTimerTick(object sender, Uploader.Services.UploadEventArgs e)
